@@ -5,7 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using BravaRex.Common;
 using BravaRex.XtuApplication;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace BravaRex.Core.Server
 {

@@ -1,0 +1,10 @@
+namespace BravaRex.Common.Privileges
+{
+    public interface IPrivilege
+    {
+    }
+
+    public class Privilege : IPrivilege
+    {
+    }
+}
