@@ -141,6 +141,7 @@ namespace BravaRex.Common
         private readonly BlockingCollection<IReplyChannel> requests = new BlockingCollection<IReplyChannel>();
         private readonly CancellationTokenSource closing = new CancellationTokenSource();
         private readonly List<Stream> connections = new List<Stream>();
+        private NamedPipeServerStream waitingPipe;
 
         public PipeChannelListener(BindingContext context) : base(context.Binding)
         {
@@ -168,6 +169,7 @@ namespace BravaRex.Common
             this.closing.Cancel();
             lock (this.connections)
             {
+                this.waitingPipe?.Dispose();
                 this.connections.ForEach(c => c.Dispose());
             }
         }
@@ -237,12 +239,17 @@ namespace BravaRex.Common
         private async Task AcceptConnections()
         {
             string name = PipeFraming.PipeName(this.uri);
-            while (!this.closing.IsCancellationRequested)
+            while (true)
             {
                 var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                if (!this.Track(pipe, waiting: true))
+                {
+                    return;
+                }
+
                 try
                 {
-                    // Disposing a waiting server stream does not end the wait: only the token does.
+                    // Disposing a waiting server stream does not end the wait: the token may.
                     await pipe.WaitForConnectionAsync(this.closing.Token);
                 }
                 catch (Exception)
@@ -251,11 +258,33 @@ namespace BravaRex.Common
                     continue;
                 }
 
-                lock (this.connections)
+                if (!this.Track(pipe, waiting: false))
+                {
+                    return;
+                }
+                Task.Run(() => this.ReadRequests(pipe));
+            }
+        }
+
+        /// <returns>False, with the pipe disposed, once the listener is closing</returns>
+        private bool Track(NamedPipeServerStream pipe, bool waiting)
+        {
+            lock (this.connections)
+            {
+                if (this.closing.IsCancellationRequested)
+                {
+                    pipe.Dispose();
+                    return false;
+                }
+
+                // The waiting pipe shares its socket with any later listener of the same name
+                // until it is disposed.
+                this.waitingPipe = waiting ? pipe : null;
+                if (!waiting)
                 {
                     this.connections.Add(pipe);
                 }
-                Task.Run(() => this.ReadRequests(pipe));
+                return true;
             }
         }
 
