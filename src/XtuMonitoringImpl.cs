@@ -328,7 +328,7 @@ namespace BravaRex.Core.Server
                 if (monitorTraceStack[i].ProcessId == proc.Id)
                 {
                     BravaRex.Common.Log.LogInformation("Removed monitorTraceStack {0}", proc.Id);
-                    monitorTraceStack.RemoveAt(i);
+                    monitorTraceStack.RemoveAt(i--);
                     if (monitorTraceStack.Count > 0)
                     {
                         if (monitorTraceStack[monitorTraceStack.Count - 1].Status)
