@@ -262,7 +262,7 @@ namespace BravaRex.Common
                 {
                     return;
                 }
-                Task.Run(() => this.ReadRequests(pipe));
+                _ = Task.Run(() => this.ReadRequests(pipe));
             }
         }
 

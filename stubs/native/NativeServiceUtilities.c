@@ -2,8 +2,9 @@
  * Stand-in for the maker's native NativeServiceUtilities.dll, built as libNativeServiceUtilities.so.
  *
  * The performance tuning app mutex is one lock shared by every process on the machine: a state
- * file holding the holder's process id and a count of acquisitions, read and written under flock.
- * A watcher thread calls the registered callback each time a new acquisition happens.
+ * file holding the holder's process id, a count of acquisitions and the last acquirer, read and
+ * written under flock.
+ * A watcher thread has the registered callback called each time a new acquisition happens.
  * IpfCore_SetAppDir keeps the application directories in memory.
  */
 #include <errno.h>
@@ -24,6 +25,7 @@ typedef void (*mutex_acquired_callback)(int this_process);
 struct state {
     long holder;
     long acquisitions;
+    long last_acquirer;
 };
 
 static mutex_acquired_callback acquired_callback;
@@ -45,27 +47,27 @@ static int open_state(void)
 
 static struct state read_state(int fd)
 {
-    struct state s = { 0, 0 };
-    char text[64];
+    struct state s = { 0, 0, 0 };
+    char text[96];
     ssize_t n = pread(fd, text, sizeof text - 1, 0);
     if (n > 0) {
         text[n] = '\0';
-        sscanf(text, "%ld %ld", &s.holder, &s.acquisitions);
+        sscanf(text, "%ld %ld %ld", &s.holder, &s.acquisitions, &s.last_acquirer);
     }
     return s;
 }
 
 static void write_state(int fd, struct state s)
 {
-    char text[64];
-    int n = snprintf(text, sizeof text, "%ld %ld\n", s.holder, s.acquisitions);
+    char text[96];
+    int n = snprintf(text, sizeof text, "%ld %ld %ld\n", s.holder, s.acquisitions, s.last_acquirer);
     if (ftruncate(fd, 0) != 0 || pwrite(fd, text, n, 0) != n)
         perror("NativeServiceUtilities: writing the app mutex state");
 }
 
 static struct state current_state(void)
 {
-    struct state s = { 0, 0 };
+    struct state s = { 0, 0, 0 };
     int fd = open_state();
     if (fd >= 0) {
         s = read_state(fd);
@@ -79,6 +81,14 @@ static int is_alive(long pid)
     return pid > 0 && (kill((pid_t)pid, 0) == 0 || errno == EPERM);
 }
 
+/* Runs the callback on a thread of its own, so that no thread the runtime attached for it outlives the call. */
+static void *notify_acquisition(void *this_process)
+{
+    if (acquired_callback)
+        acquired_callback(this_process != NULL);
+    return NULL;
+}
+
 static void *watch_acquisitions(void *unused)
 {
     (void)unused;
@@ -86,9 +96,10 @@ static void *watch_acquisitions(void *unused)
         usleep(100000);
         struct state s = current_state();
         if (s.acquisitions != seen_acquisitions) {
+            pthread_t notifier;
             seen_acquisitions = s.acquisitions;
-            if (acquired_callback)
-                acquired_callback(s.holder == (long)getpid());
+            if (pthread_create(&notifier, NULL, notify_acquisition, s.last_acquirer == (long)getpid() ? &seen_acquisitions : NULL) == 0)
+                pthread_detach(notifier);
         }
     }
     return NULL;
@@ -125,7 +136,7 @@ unsigned char AcquirePerfTuneLock(void)
     if (fd < 0)
         return 0;
     struct state s = read_state(fd);
-    s.holder = (long)getpid();
+    s.holder = s.last_acquirer = (long)getpid();
     s.acquisitions++;
     write_state(fd, s);
     close(fd);

@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.ServiceModel;
 using BravaRex.Core.Server;
 using BravaRex.Core.Server.AppMutex;
@@ -46,31 +48,67 @@ namespace BackEnd.Tests
             }
         }
 
-        [Fact]
-        public void AnotherProcessAcquiringTheMutexStopsTheService()
-        {
-            using (var server = new TestServer(start: true))
-            {
-                server.AcquireMutexElsewhere();
+        [DllImport("NativeServiceUtilities.dll")]
+        private static extern bool AcquirePerfTuneLock();
 
-                Assert.True(TestServer.Eventually(() => server.StopRequested));
-                Assert.Contains("Another process has acquired the performance tuning application mutex - shutting down service", server.Log);
+        [DllImport("NativeServiceUtilities.dll")]
+        private static extern bool ReleasePerfTuneLock();
+
+        /// <summary>The service program in a process of its own, over the simulator file of the tests.</summary>
+        private static Process StartService()
+        {
+            Directory.CreateDirectory(TestServer.DataDirectory);
+            File.Copy("system.txt", Path.Combine(TestServer.DataDirectory, "system.txt"), true);
+            return Process.Start(new ProcessStartInfo("mono", "\"" + typeof(CoreServer).Assembly.Location + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        }
+
+        private static string ReadUntil(Process service, string expected)
+        {
+            string output = string.Empty;
+            for (string line; !output.Contains(expected) && (line = service.StandardOutput.ReadLine()) != null;)
+            {
+                output += line + "\n";
+            }
+            return output;
+        }
+
+        [Fact]
+        public void AnotherProcessAcquiringTheMutexEndsTheService()
+        {
+            Process service = StartService();
+            try
+            {
+                Assert.Contains("Starting XTU Events Remoting Service", ReadUntil(service, "Starting XTU Events Remoting Service"));
+                AcquirePerfTuneLock();
+
+                Assert.Contains("Another process has acquired the performance tuning application mutex - shutting down service", ReadUntil(service, "shutting down service"));
+                Assert.True(service.WaitForExit(10000));
+            }
+            finally
+            {
+                ReleasePerfTuneLock();
+                if (!service.HasExited)
+                {
+                    service.Kill();
+                }
             }
         }
 
         [Fact]
-        public void MutexHeldByAnotherLiveProcessStopsStartup()
+        public void MutexHeldByAnotherLiveProcessEndsStartup()
         {
-            using (var holder = new TestServer())
+            AcquirePerfTuneLock();
+            try
             {
-                holder.AcquireMutexElsewhere();
-                using (var server = new TestServer())
-                {
-                    Assert.True(server.StopRequested);
-                    Assert.Contains("Performance tuning application mutex has already been acquired - service is shutting down", server.Log);
-                    Assert.Null(server.Core.ServiceInformation);
-                    Assert.Null(server.Core.Tuning);
-                }
+                Process service = StartService();
+                string output = service.StandardOutput.ReadToEnd();
+                Assert.True(service.WaitForExit(10000));
+                Assert.Contains("Performance tuning application mutex has already been acquired - service is shutting down", output);
+                Assert.DoesNotContain("Remoting Service", output);
+            }
+            finally
+            {
+                ReleasePerfTuneLock();
             }
         }
 

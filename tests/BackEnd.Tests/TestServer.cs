@@ -51,11 +51,6 @@ namespace BackEnd.Tests
 
         public bool StopRequested { get; private set; }
 
-        public static string NativeLibrary
-        {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(CoreServer).Assembly.Location), "libNativeServiceUtilities.so"); }
-        }
-
         /// <summary>What the server logged since it was made.</summary>
         public string Log
         {
@@ -93,14 +88,6 @@ namespace BackEnd.Tests
         {
             var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             this.processes.Add(process);
-            return process;
-        }
-
-        /// <summary>Another process that takes the app mutex through the native stand-in and holds it.</summary>
-        public Process AcquireMutexElsewhere()
-        {
-            Process process = this.Spawn("python3", "-c \"import ctypes, time; ctypes.CDLL('" + NativeLibrary + "').AcquirePerfTuneLock(); print('held', flush=True); time.sleep(30)\"");
-            Assert.Equal("held", process.StandardOutput.ReadLine());
             return process;
         }
 
