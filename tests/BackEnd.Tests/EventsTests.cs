@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Reflection;
-using BravaRex.Common;
 using BravaRex.Core.Server;
 using BravaRex.XtuApplication;
 using Microsoft.Win32;
@@ -76,10 +74,8 @@ namespace BackEnd.Tests
             using (var server = new TestServer())
             {
                 server.Core.XtuResetEvents.Connect(ThisProcess);
-                MethodInfo powerModeChanged = typeof(ServiceStateNotification).GetMethod("OnPowerModeChanged", BindingFlags.NonPublic | BindingFlags.Instance);
-
-                powerModeChanged.Invoke(ServiceStateNotification.Instance, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Suspend) });
-                powerModeChanged.Invoke(ServiceStateNotification.Instance, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+                TestServer.PowerModeChanged(PowerModes.Suspend);
+                TestServer.PowerModeChanged(PowerModes.Resume);
 
                 Assert.Equal("E7", server.Core.XtuResetEvents.GetNextEvent(ThisProcess).Key);
                 Assert.Equal("E6", server.Core.XtuResetEvents.GetNextEvent(ThisProcess).Key);

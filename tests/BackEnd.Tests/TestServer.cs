@@ -8,6 +8,7 @@ using System.Threading;
 using BravaRex.Common;
 using BravaRex.Core.Server;
 using BravaRex.Core.Server.AppMutex;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -74,6 +75,13 @@ namespace BackEnd.Tests
                 }
             }
             return condition();
+        }
+
+        /// <summary>Raises the operating system's power mode event, which can't be raised here.</summary>
+        public static void PowerModeChanged(PowerModes mode)
+        {
+            MethodInfo handler = typeof(ServiceStateNotification).GetMethod("OnPowerModeChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            handler.Invoke(ServiceStateNotification.Instance, new object[] { null, new PowerModeChangedEventArgs(mode) });
         }
 
         /// <summary>A client of one of the server's endpoints, named by the field of its host.</summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BravaRex.Common;
 using BravaRex.Core.Server;
 using BravaRex.HardwareAccess;
@@ -180,18 +179,17 @@ namespace BackEnd.Tests
             using (var server = new TestServer())
             {
                 var hardware = IoC.Resolve<IHardwareAccess>();
-                MethodInfo powerModeChanged = typeof(ServiceStateNotification).GetMethod("OnPowerModeChanged", BindingFlags.NonPublic | BindingFlags.Instance);
                 Apply(server, 34, 44, 35, 43);
 
                 server.Core.Tuning.SetSuspendRestoreOptions(true, new List<uint> { 35 });
                 hardware.Write(34, 40);
                 hardware.Write(35, 40);
-                powerModeChanged.Invoke(ServiceStateNotification.Instance, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+                TestServer.PowerModeChanged(PowerModes.Resume);
                 Assert.Equal(new[] { 44m, 40m }, new[] { hardware.Read(34), hardware.Read(35) });
 
                 server.Core.Tuning.SetSuspendRestoreIncludeList(true, null, new List<uint> { 35 });
                 hardware.Write(34, 40);
-                powerModeChanged.Invoke(ServiceStateNotification.Instance, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+                TestServer.PowerModeChanged(PowerModes.Resume);
                 Assert.Equal(new[] { 40m, 43m }, new[] { hardware.Read(34), hardware.Read(35) });
             }
         }
