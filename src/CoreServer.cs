@@ -144,8 +144,7 @@ namespace BravaRex.Core.Server
         /// <param name="simulationFilePath">file path to the simulation config file</param>
         public void DirectInitialize(string libraryName, string simulatorFile, string simulationFilePath)
         {
-            // Only this one parameter is passed, and Initialize reads nothing from it but a
-            // "runningAsService" entry, so the simulator settings given here are not applied.
+            // Initialize passes this parameter on in place of the default of the same library and name.
             var config = new List<ConfigurationParameter>
             {
                 new ConfigurationParameter
@@ -197,11 +196,17 @@ namespace BravaRex.Core.Server
             lock (this._initLock)
             {
                 Log.LogImportant("Initializing Core Server");
+                var config = new List<ConfigurationParameter>(defaultLibraryConfiguration);
 
                 if (configList != null)
                 {
-                    // Only runningAsService is copied from the caller; every other entry in
-                    // configList is ignored.
+                    // runningAsService is copied into the shared defaults; every other entry of
+                    // configList takes the place of the default of the same library and name.
+                    foreach (var entry in configList.Where(p => p.ParameterName != "runningAsService"))
+                    {
+                        config.RemoveAll(p => p.LibraryName == entry.LibraryName && p.ParameterName == entry.ParameterName);
+                        config.Add(entry);
+                    }
                     var configParam = configList.FirstOrDefault(p => p.ParameterName == "runningAsService");
                     if (configParam != null)
                     {
@@ -215,7 +220,7 @@ namespace BravaRex.Core.Server
 
                 // Init may return early after raising ServiceStopRequested, so "Core Server
                 // Initialized" is logged even then.
-                Init(defaultLibraryConfiguration);
+                Init(config);
 
                 Log.LogImportant("Core Server Initialized");
             }
@@ -391,7 +396,7 @@ namespace BravaRex.Core.Server
             #region Server Initialization
 
             var runningAsServiceParam = config.FirstOrDefault((x) => x.ParameterName == "runningAsService");
-            // Always holds for defaultLibraryConfiguration, which Initialize always passes.
+            // Always holds, as Initialize always passes the entry of defaultLibraryConfiguration.
             Contract.Assert(runningAsServiceParam != null, "ConfigurationParameter 'runningAsService' cannot be null.");
 
             this.serviceInfoInterface = IoC.Resolve<IServiceInformation>();

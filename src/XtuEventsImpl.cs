@@ -98,14 +98,14 @@ namespace BravaRex.Core.Server
                 //1) Register for process exit event
                 //2) Add the process id to the dictionary
 
-                _clientEventQueues[processId] = new System.Collections.Generic.Queue<System.Collections.Generic.KeyValuePair<String, String>>();
-
                 //Attach exit event
                 Process clientProcess = Process.GetProcessById(processId);
-                // Needed for Exited to fire; GetProcessById throws for an unknown id, after the
-                // queue has already been added.
+                // Needed for Exited to fire; GetProcessById throws for an unknown id, before the
+                // queue is added.
                 clientProcess.EnableRaisingEvents = true;
                 clientProcess.Exited += Process_Disconnect;
+
+                _clientEventQueues[processId] = new System.Collections.Generic.Queue<System.Collections.Generic.KeyValuePair<String, String>>();
                 Log.LogImportant($"Number of open clients after connect ->{_clientEventQueues.Count()}");
                 return true;
             }
@@ -123,6 +123,7 @@ namespace BravaRex.Core.Server
                     _clientEventQueues.Remove(proc.Id);
                     Log.LogInformation("Process disconnected from Xtu Events, id: " + proc.Id);
                 }
+                proc.Dispose();
             }
         }
 

@@ -103,9 +103,17 @@ namespace BravaRex.Core.Server
         /// </remarks>
         public void Start(int processId)
         {
-            monitoringService.Start();
-            BravaRex.Common.Log.LogInformation("Adding monitorTraceStack {0} , {1}", processId, "true");
-            monitorTraceStack.Add(new MonitorStack(processId, true));
+            connectionMutex.WaitOne();
+            try
+            {
+                monitoringService.Start();
+                BravaRex.Common.Log.LogInformation("Adding monitorTraceStack {0} , {1}", processId, "true");
+                monitorTraceStack.Add(new MonitorStack(processId, true));
+            }
+            finally
+            {
+                connectionMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -140,10 +148,18 @@ namespace BravaRex.Core.Server
         /// </remarks>
         public void Stop(int processId)
         {
-            monitoringService.Stop();
+            connectionMutex.WaitOne();
+            try
+            {
+                monitoringService.Stop();
 
-            BravaRex.Common.Log.LogInformation("Adding monitorTraceStack {0} , {1}", processId, "false");
-            monitorTraceStack.Add(new MonitorStack(processId, false));
+                BravaRex.Common.Log.LogInformation("Adding monitorTraceStack {0} , {1}", processId, "false");
+                monitorTraceStack.Add(new MonitorStack(processId, false));
+            }
+            finally
+            {
+                connectionMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -207,23 +223,30 @@ namespace BravaRex.Core.Server
         {
             if (connectionMutex.WaitOne(5000))
             {
-                BravaRex.Common.Log.LogImportant("Process connected for monitoring, id: " + processId, new object[0]);
-                
-                if (!monitoringService.IsRunning)
+                try
                 {
-                    appMutex.AcquireLock();
-                    monitoringService.Start();
-                    BravaRex.Common.Log.LogInformation("Adding default monitorTraceStack {0} , {1}", processId, "true");
-                    monitorTraceStack.Add(new MonitorStack(processId, true));
+                    BravaRex.Common.Log.LogImportant("Process connected for monitoring, id: " + processId, new object[0]);
+                    // Looked up first: an id of no live process throws before anything changes.
+                    Process p = Process.GetProcessById(processId);
+
+                    if (!monitoringService.IsRunning)
+                    {
+                        appMutex.AcquireLock();
+                        monitoringService.Start();
+                        BravaRex.Common.Log.LogInformation("Adding default monitorTraceStack {0} , {1}", processId, "true");
+                        monitorTraceStack.Add(new MonitorStack(processId, true));
+                    }
+                    processesConnected.Add(processId);
+
+                    p.EnableRaisingEvents = true;
+                    p.Exited += Process_Disconnect;
+
+                    return true;
                 }
-                processesConnected.Add(processId);
-
-                Process p = Process.GetProcessById(processId);
-                p.EnableRaisingEvents = true;
-                p.Exited += Process_Disconnect;
-
-                connectionMutex.ReleaseMutex();
-                return true;
+                finally
+                {
+                    connectionMutex.ReleaseMutex();
+                }
             }
             else
             {
@@ -300,6 +323,7 @@ namespace BravaRex.Core.Server
                             UpdateMonitorTraceStack(proc);
                         }
                     }
+                    proc.Dispose();
 
                     if (processesConnected.Count == 0)
                     {

@@ -83,11 +83,13 @@ namespace BravaRex.Core.Server
         /// <param name="restoreExcludeControlList">List of controls to exclude from suspend/restore</param>
         public void SetSuspendRestoreOptions(bool restoreAtSuspend, List<uint> restoreExcludeControlList)
         {
+            securityCheck.AssertAdministrativePrivilege();
             tuningService.SetSuspendRestoreOptions(restoreAtSuspend, restoreExcludeControlList);
         }
 
         public void SetSuspendRestoreIncludeList(bool restoreAtSuspend, List<uint> restoreExcludeControlList, List<uint> restoreControlList)
         {
+            securityCheck.AssertAdministrativePrivilege();
             tuningService.SetSuspendRestoreOptions(restoreAtSuspend, restoreExcludeControlList , restoreControlList);
         }
 
@@ -98,6 +100,7 @@ namespace BravaRex.Core.Server
 
         public void SetDoRestoreUserValuesOnBoot(bool val)
         {
+            securityCheck.AssertAdministrativePrivilege();
             tuningService.DoRestoreUserValuesAtBoot = val;
         }
 
@@ -108,6 +111,7 @@ namespace BravaRex.Core.Server
 
         public void SetDoISOOnBoot(bool val)
         {
+            securityCheck.AssertAdministrativePrivilege();
             tuningService.DoRestoreISOAtBoot = val;
         }
 
@@ -324,6 +328,7 @@ namespace BravaRex.Core.Server
 
         public int PerformTypedSpeedOptimization(bool optimizedCheckOnly, int isoType, SdkClientToken clientToken)
         {
+            securityCheck.AssertAdministrativePrivilege();
             return tuningService.PerformSpeedOptimization(optimizedCheckOnly, isoType, clientToken);
         }
 
@@ -335,6 +340,7 @@ namespace BravaRex.Core.Server
         /// <returns></returns>
         public bool ApplyBootValues(SdkClientToken clientToken)
         {
+            securityCheck.AssertAdministrativePrivilege();
             // Discard any in-progress changes first...
             IList<TuningProposalResult> changeList;
             tuningService.DiscardChanges(clientToken, out changeList);
@@ -381,6 +387,7 @@ namespace BravaRex.Core.Server
 
         public int TurnOffSpeedOptimization(bool restorePreviousSettings, SdkClientToken clientToken)
         {
+            securityCheck.AssertAdministrativePrivilege();
             return tuningService.TurnOffSpeedOptimization(restorePreviousSettings, clientToken);
         }
 
@@ -414,11 +421,13 @@ namespace BravaRex.Core.Server
 
         public TuningResult SetRatiosBeforeCharacterization(decimal ratio, bool isFirstRatio, SdkClientToken clientToken, bool forceAcRatios = false)
         {
+            securityCheck.AssertAdministrativePrivilege();
             return tuningService.SetRatiosBeforeCharacterization(ratio, isFirstRatio, clientToken, forceAcRatios);
         }
 
         public TuningResult RestoreRatiosAfterCharacterization(SdkClientToken clientToken)
         {
+            securityCheck.AssertAdministrativePrivilege();
             return tuningService.RestoreRatiosAfterCharacterization(clientToken);
         }
 

@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using BravaRex.Core.Server;
 using Xunit;
 
@@ -85,6 +87,24 @@ namespace BackEnd.Tests
                 Assert.True(monitoring.IsRunning());
 
                 third.Kill();
+                Assert.True(TestServer.Eventually(() => !monitoring.IsRunning()));
+            }
+        }
+
+        [Fact]
+        public void AClientThatIsGoneLeavesNoConnectionBehind()
+        {
+            using (var server = new TestServer())
+            {
+                IXtuMonitoring monitoring = server.Core.Monitoring;
+                Process gone = server.Spawn("true", "");
+                gone.WaitForExit();
+                Assert.ThrowsAny<ArgumentException>(() => monitoring.Connect(gone.Id));
+
+                // From another thread, as the connection mutex belongs to the thread that holds it.
+                Process client = server.Spawn("sleep", "30");
+                Assert.True(Task.Run(() => monitoring.Connect(client.Id)).Result);
+                client.Kill();
                 Assert.True(TestServer.Eventually(() => !monitoring.IsRunning()));
             }
         }

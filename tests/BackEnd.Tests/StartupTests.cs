@@ -48,6 +48,20 @@ namespace BackEnd.Tests
             }
         }
 
+        [Fact]
+        public void DirectInitializeReadsTheGivenSimulatorFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "direct-system.txt");
+            File.WriteAllText(file, File.ReadAllText("system.txt").Replace("family 6", "family 7"));
+            using (var core = new CoreServer())
+            {
+                core.DirectInitialize("HardwareServices", "simulatorFile", file);
+                Assert.Equal(7, core.Tuning.GetProcessorFamily());
+                core.Stop();
+            }
+            IoC.Resolve<IAppMutex>().ReleaseLock();
+        }
+
         [DllImport("NativeServiceUtilities.dll")]
         private static extern bool AcquirePerfTuneLock();
 

@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
+using System.Threading;
 using BravaRex.Common;
 using BravaRex.Core.Server;
 using BravaRex.HardwareAccess;
@@ -229,6 +232,36 @@ namespace BackEnd.Tests
             using (var server = new TestServer(keepSettings: true))
             {
                 Assert.Equal(new[] { 45m, 43m }, Active(server, 34, 35));
+            }
+        }
+
+        [Fact]
+        public void ChangesNeedAnAdministrator()
+        {
+            using (var server = new TestServer())
+            {
+                IXtuTuning tuning = server.Core.Tuning;
+                tuning.DownloadLatestManifest();
+                Propose(server, 35, 41);
+                IPrincipal administrator = Thread.CurrentPrincipal;
+                Thread.CurrentPrincipal = new WindowsPrincipal(new WindowsIdentity("nobody"));
+                try
+                {
+                    Assert.Throws<InvalidOperationException>(() => tuning.ApplyBootValues(Token));
+                    Assert.Throws<InvalidOperationException>(() => tuning.PerformSpeedOptimization(false, Token));
+                    Assert.Throws<InvalidOperationException>(() => tuning.SetRatiosBeforeCharacterization(30, true, Token));
+                    Assert.Throws<InvalidOperationException>(() => tuning.SetDoRestoreUserValuesOnBoot(true));
+                    Assert.Throws<InvalidOperationException>(() => tuning.SetDoISOOnBoot(true));
+                    Assert.Throws<InvalidOperationException>(() => tuning.TurnOffSpeedOptimization(false, Token));
+                }
+                finally
+                {
+                    Thread.CurrentPrincipal = administrator;
+                }
+
+                Assert.Equal(41m, tuning.GetControl(35).ProposedValue);
+                Assert.Equal(new[] { 40m, 40m }, Active(server, 34, 35));
+                Assert.False(tuning.GetDoRestoreUserValuesOnBoot() || tuning.GetDoISOOnBoot());
             }
         }
 
