@@ -14,7 +14,7 @@ namespace BravaRex.Core.Server
     /// Provides implementation of IXtuTuning interface, defining remotable functionality for clients to use
     /// XTU tuning support.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, MaxItemsInObjectGraph = 2147483647)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, MaxItemsInObjectGraph = int.MaxValue)]
     public class XtuTuningImpl : IXtuTuning
     {
         private ITuning tuningService;
