@@ -225,7 +225,7 @@ namespace BravaRex.Core.Server
             {
                 try
                 {
-                    BravaRex.Common.Log.LogImportant("Process connected for monitoring, id: " + processId, new object[0]);
+                    BravaRex.Common.Log.LogImportant("Process connected for monitoring, id: " + processId);
                     // Looked up first: an id of no live process throws before anything changes.
                     Process p = Process.GetProcessById(processId);
 
@@ -319,7 +319,7 @@ namespace BravaRex.Core.Server
                         if (processesConnected.Contains(proc.Id))
                         {
                             processesConnected.RemoveAll(v => v == proc.Id);
-                            BravaRex.Common.Log.LogInformation("Process disconnected from monitoring, id: " + proc.Id, new object[0]);
+                            BravaRex.Common.Log.LogInformation("Process disconnected from monitoring, id: " + proc.Id);
                             UpdateMonitorTraceStack(proc);
                         }
                     }

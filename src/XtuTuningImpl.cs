@@ -44,7 +44,7 @@ namespace BravaRex.Core.Server
         [InjectionMethod]
         public void Initialize()
         {
-            BravaRex.Common.Log.LogImportant("Xtu Tuning init called", new object[0]);
+            BravaRex.Common.Log.LogImportant("Xtu Tuning init called");
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace BravaRex.Core.Server
         /// </summary>
         public bool Connect()
         {
-            BravaRex.Common.Log.LogImportant("XTU Tuning Connect called", new Object[] {});
+            BravaRex.Common.Log.LogImportant("XTU Tuning Connect called");
             securityCheck.AssertAdministrativePrivilege();
             return true;
         }
@@ -71,7 +71,7 @@ namespace BravaRex.Core.Server
         /// </summary>
         public void Restart()
         {
-            BravaRex.Common.Log.LogInformation("XTUTuning Restart Called", new Object[]{});
+            BravaRex.Common.Log.LogInformation("XTUTuning Restart Called");
             securityCheck.AssertAdministrativePrivilege();
             tuningService.Reboot();
         }
@@ -154,7 +154,7 @@ namespace BravaRex.Core.Server
         /// <param name="changeList">Changes that were reverted</param>
         public void DiscardChanges(SdkClientToken clientToken, out List<XtuTuningProposalResult> changeList)
         {
-            BravaRex.Common.Log.LogInformation("XTU Tuning DiscardChanges called", new Object[] {});
+            BravaRex.Common.Log.LogInformation("XTU Tuning DiscardChanges called");
             securityCheck.AssertAdministrativePrivilege();
 
             IList<TuningProposalResult> result = null;
@@ -185,7 +185,7 @@ namespace BravaRex.Core.Server
             SdkClientToken clientToken, out List<XtuTuningProposalResult> proposalDelta, 
             out bool requiresReboot, bool isProfile = false)
         {
-            BravaRex.Common.Log.LogInformation("XTU Tuning Propose Change called", new Object[] {});
+            BravaRex.Common.Log.LogInformation("XTU Tuning Propose Change called");
             securityCheck.AssertAdministrativePrivilege();
 
             if (proposals == null)
@@ -266,7 +266,7 @@ namespace BravaRex.Core.Server
             {
                 if (control == null)
                 {
-                    BravaRex.Common.Log.LogError("Null controll passed to XTU Tuning ConvertTuningControl", new Object[] {});
+                    BravaRex.Common.Log.LogError("Null controll passed to XTU Tuning ConvertTuningControl");
                     return default(XtuTuningControl);
                 }
 
