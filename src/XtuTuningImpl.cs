@@ -142,8 +142,7 @@ namespace BravaRex.Core.Server
         public XtuTuningControl GetControl(uint id)
         {
             securityCheck.AssertAdministrativePrivilege();
-            ProposableTuningControl temp = tuningService.AvailableControls.FirstOrDefault(v => v.ControlId == id);
-            return ConvertTuningControl(temp);
+            return ConvertTuningControl(tuningService.AvailableControls.FirstOrDefault(v => v.ControlId == id));
         }
 
 
